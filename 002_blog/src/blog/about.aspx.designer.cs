@@ -1,0 +1,15 @@
+namespace blog {
+    
+    
+    public partial class about {
+        
+        /// <summary>
+        /// lbl_about 控件。
+        /// </summary>
+        /// <remarks>
+        /// 自动生成的字段。
+        /// 若要进行修改，请将字段声明从设计器文件移到代码隐藏文件。
+        /// </remarks>
+        protected global::System.Web.UI.WebControls.Label lbl_about;
+    }
+}

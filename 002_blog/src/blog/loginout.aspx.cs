@@ -1,0 +1,17 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.Security;
+
+namespace blog
+{
+    public partial class loginout : System.Web.UI.Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            FormsAuthentication.SignOut();
+            Response.Redirect("default.aspx");
+        }
+    }
+}
