@@ -4,6 +4,7 @@
  * are empty.
  */
 using System;
+using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.SessionState;
 using System.Web.UI;
@@ -13,6 +14,15 @@ namespace Math
     public class Global : System.Web.HttpApplication
     {
         protected void Application_Start(object sender, EventArgs e)
+        {
+            // Mono's System.Web.Extensions lacks ScriptResourceMapping: the TypeLoadException is
+            // raised when MapJquery is compiled, inside this try, and the site starts without it.
+            try { MapJquery(); }
+            catch (TypeLoadException) { }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void MapJquery()
         {
             //加载js文件完整路径
             ScriptManager.ScriptResourceMapping.AddDefinition("jquery", new ScriptResourceDefinition
