@@ -31,7 +31,7 @@ namespace Dotnet.Admin
                     System.IO.Directory.CreateDirectory(Server.MapPath(dir));
                 }
 
-                string fn = DateTime.Now.ToString("yyyyMMddhhmmss");
+                string fn = DateTime.Now.ToString("yyyyMMddHHmmss");
                 string newfile = AppHelper.GetAppPath() + "temp/T" + fn + ".jpg";
                 string smallimg = dir + "S" + fn + ".jpg";
                 Bitmap img =new Bitmap(Server.MapPath(Session["orginFile"].ToString()));
