@@ -11,13 +11,19 @@ using System.Xml;
 
 public class Helper
 {
-    //分页，链接为 baseUrl + "currentpage=N"
+    //分页，链接为 baseUrl + 当前请求除 currentpage 外的参数 + "currentpage=N"
     public static string Pagination(int total, int pageSize, int current, string baseUrl)
     {
         int pages = (total + pageSize - 1) / pageSize;
         if (pages <= 1)
         {
             return "";
+        }
+        var query = HttpContext.Current.Request.QueryString;
+        foreach (string key in query.AllKeys)
+        {
+            if (key != null && !key.Equals("currentpage", StringComparison.OrdinalIgnoreCase))
+                baseUrl += HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(query[key]) + "&";
         }
         StringBuilder sb = new StringBuilder("<div class=\"pager\">");
         if (current > 1)

@@ -43,7 +43,7 @@ public class PublicTests
         string first = (await Site.Get(c, "default.aspx?catid=2")).Body, second = (await Site.Get(c, "default.aspx?catid=2&currentpage=2")).Body;
         Assert.Contains("paged 10", first);
         Assert.Contains("paged 1<", first);
-        Assert.Contains("default.aspx?currentpage=2", first);
+        Assert.Contains("default.aspx?catid=2&currentpage=2", first);
         Assert.DoesNotContain("paged 1<", second);
         Assert.Contains("paged 0<", second);
     }
