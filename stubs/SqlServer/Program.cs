@@ -1,6 +1,6 @@
 // A stand-in for SQL Server, written for this project (SQL Server itself can't be had here).
 // Program.cs: listens on 127.0.0.1 only, speaks TDS to Mono's System.Data.SqlClient and keeps each
-// catalog as a SQLite file DIR/NAME.db (Microsoft.Data.Sqlite), created on first connect.
+// catalog as a SQLite file DIR/NAME.db (Microsoft.Data.Sqlite), made by CREATE DATABASE (master by its first connect).
 // Start: dotnet run --project stubs/SqlServer -- --port P --data DIR
 using System.Net;
 using System.Net.Sockets;
@@ -109,6 +109,8 @@ class Session
 
     void Open(string name)
     {
+        if (!name.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(FileOf(name)))
+            throw new SqlError(4060, 11, $"Cannot open database \"{name}\" requested by the login. The login failed.");
         var c = new SqliteConnection("Data Source=" + FileOf(name));
         c.Open();
         conn?.Dispose();
@@ -221,6 +223,7 @@ class Session
                 return;
             }
             case "CREATE" when t[1].Is("DATABASE"):
+                if (File.Exists(FileOf(t[2].Text))) throw new SqlError(1801, 16, $"Database '{t[2].Text}' already exists. Choose a different database name.");
                 using (var c = new SqliteConnection("Data Source=" + FileOf(t[2].Text))) c.Open();
                 return;
             case "ALTER" when t[1].Is("DATABASE") || t.Any(k => k.Is("CONSTRAINT")):

@@ -52,6 +52,7 @@ namespace Helpdesk.Install
                 Helper.Result(this, "系统无法连接数据库");
                 return;
             }
+            CreateDatabase(conn2, db.Text);
             System.Data.SqlClient.SqlConnection sqlConnection = null;
             try
             {
