@@ -51,8 +51,8 @@ http {
     listen 127.0.0.1:$SITE_PORT;
     root $DEPLOY;
     index default.aspx;
-    location ~* \.(js|css|png|jpe?g|gif|bmp|ico|svg|woff2?|zip|txt|bak)$ { try_files \$uri @mono; }
-    location ~* ^/app_data/ { deny all; }
+    location ~* ^/(app_data|dbback)/ { deny all; }
+    location ~* \.(js|css|png|jpe?g|gif|bmp|ico|svg|woff2?|zip|txt)$ { try_files \$uri @mono; }
     location / { try_files /__never__ @mono; }
     location @mono {
       include /etc/nginx/fastcgi_params;
