@@ -109,9 +109,10 @@ class Session
 
     void Open(string name)
     {
-        if (!name.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(FileOf(name)))
+        string file = FileOf(name);
+        if (!name.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(file))
             throw new SqlError(4060, 11, $"Cannot open database \"{name}\" requested by the login. The login failed.");
-        var c = new SqliteConnection("Data Source=" + FileOf(name));
+        var c = new SqliteConnection("Data Source=" + file);
         c.Open();
         conn?.Dispose();
         conn = c;
@@ -223,9 +224,12 @@ class Session
                 return;
             }
             case "CREATE" when t[1].Is("DATABASE"):
-                if (File.Exists(FileOf(t[2].Text))) throw new SqlError(1801, 16, $"Database '{t[2].Text}' already exists. Choose a different database name.");
-                using (var c = new SqliteConnection("Data Source=" + FileOf(t[2].Text))) c.Open();
+            {
+                string file = FileOf(t[2].Text);
+                if (File.Exists(file)) throw new SqlError(1801, 16, $"Database '{t[2].Text}' already exists. Choose a different database name.");
+                using (var c = new SqliteConnection("Data Source=" + file)) c.Open();
                 return;
+            }
             case "ALTER" when t[1].Is("DATABASE") || t.Any(k => k.Is("CONSTRAINT")):
                 return;                                                       // constraints added later are not kept
             case "EXEC": case "EXECUTE":
