@@ -24,9 +24,14 @@ namespace blog
             id = int.Parse(Request.QueryString["id"]);
 
             // The left join keeps the article even when its category row is missing. An unknown id
-            // leaves Rows empty, and Rows[0] throws.
+            // leaves Rows empty and answers 404.
             string sql = @" select article.*, catname from article  left join category on article.catid=category.catid  where id=" + id;
             DataSet ds = DBHelper.Instance.ExeDataSet(sql);
+            if (ds.Tables[0].Rows.Count == 0)
+            {
+                Response.StatusCode = 404;
+                Response.End();
+            }
             hf_title.Value = ds.Tables[0].Rows[0]["title"].ToString();
             fv_detail.DataSource = ds;
             fv_detail.DataBind();
