@@ -87,6 +87,7 @@ namespace Helpdesk.Install
             catch (Exception ex)
             {
                 Response.Write(string.Format("An error occured: {0}", ex.ToString()));
+                return;
             }
             finally
             {
@@ -107,7 +108,11 @@ namespace Helpdesk.Install
 
 
 
-            WriteWebConfig(Server.MapPath("~/web.config"), conn, apppath);
+            if (!WriteWebConfig(Server.MapPath("~/web.config"), conn, apppath))
+            {
+                Helper.Result(this, "系统无法写入web.config");
+                return;
+            }
             File.WriteAllText(Server.MapPath("lock.txt"),"1");
             Response.Redirect("../");
         }
