@@ -25,6 +25,7 @@ namespace ServiceDesk.Api
             }
             catch (Exception)
             {
+                Response.StatusCode = 500;
             }
         }
     }
