@@ -147,6 +147,7 @@ public class AdminTests
         Assert.Contains("个人相册", page);
         Assert.True(File.Exists(Local(Match(page, "href=\"(/uploads/[^\"]+\\.bmp)\""))));
         Assert.True(File.Exists(Local(Match(page, "<img src=\"(/uploads/[^\"]+\\.jpg)\""))));
+        Assert.Equal(HttpStatusCode.InternalServerError, (await Site.PostFile(c, "api/uploadpic.aspx", null, "pic", "p.txt", "no picture"u8.ToArray())).Status);
     }
 
     [Fact]

@@ -19,6 +19,18 @@ public class PublicTests
         var c = Site.Client();
         Assert.Contains("参数无法为空", (await Site.Post(c, "install/default.aspx", "Button1", ("svr", ""), ("uid", "sa"), ("pwd", "x"))).Body);
         Assert.Contains("请先删除install下的lock.txt文件", (await Site.Post(c, "install/default.aspx", "Button1", ("svr", Site.SqlServer), ("uid", "sa"), ("pwd", "x"))).Body);
+
+        // Installing again into the filled database: the script fails, so nothing is marked installed.
+        string lockFile = Path.Combine(Site.Dir, "install/lock.txt");
+        File.Delete(lockFile);
+        try
+        {
+            var again = await Site.Post(c, "install/default.aspx", "Button1", ("svr", Site.SqlServer), ("db", "blog"), ("uid", "sa"), ("pwd", "x"));
+            Assert.Contains("An error occured", again.Body);
+            Assert.False(File.Exists(lockFile));
+            Assert.Equal(config, File.ReadAllText(Path.Combine(Site.Dir, "web.config")));
+        }
+        finally { File.WriteAllText(lockFile, "1"); }
     }
 
     [Fact]
@@ -59,6 +71,7 @@ public class PublicTests
         await Site.Get(c, "click.aspx?id=1");
         string after = (await Site.Get(c, "detail.aspx?id=1")).Body;
         Assert.Contains("阅读(" + (before + 1) + ")", after);
+        Assert.Equal(HttpStatusCode.NotFound, (await Site.Get(c, "detail.aspx?id=99999")).Status);
     }
 
     [Fact]
