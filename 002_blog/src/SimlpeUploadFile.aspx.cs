@@ -29,7 +29,7 @@ public partial class SimlpeUploadFile : System.Web.UI.Page
             else
             {
                 cb_ys.Checked = false;
-                cb_ys.Visible = true;
+                cb_ys.Visible = false;
             }
         }
     }

@@ -17,6 +17,11 @@ namespace Dotnet.Admin
             if (f.HasFile)
             {
                 string savepath=AppHelper.SavePicture(f, 1000, 900);
+                if (savepath == "")
+                {
+                    Helper.Result(this, "禁止上传" + System.IO.Path.GetExtension(f.FileName) + "类型的文件");
+                    return;
+                }
                 Session["orginFile"] = savepath;
                 Response.Redirect("upload2.aspx");
             }

@@ -31,10 +31,16 @@ namespace Dotnet.Admin
                     System.IO.Directory.CreateDirectory(Server.MapPath(dir));
                 }
 
-                string fn = DateTime.Now.ToString("yyyyMMddHHmmss");
+                string fn = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                 string newfile = AppHelper.GetAppPath() + "temp/T" + fn + ".jpg";
                 string smallimg = dir + "S" + fn + ".jpg";
                 Bitmap img =new Bitmap(Server.MapPath(Session["orginFile"].ToString()));
+                if (x1 < 0 || y1 < 0 || x2 <= x1 || y2 <= y1 || x2 > img.Width || y2 > img.Height)
+                {
+                    img.Dispose();
+                    Helper.Result(this, "请在图片范围内选出区域");
+                    return;
+                }
          
 
 
@@ -84,6 +90,8 @@ namespace Dotnet.Admin
                 myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (Int64)imageQuality);
                 myBitmap.Save(newImagePath, myImageCodecInfo, myEncoderParameters);//将更改后的图片文件保存到新的路径中
                 myBitmap.Dispose();//释放对象资源
+                ii.Dispose();
+                image.Dispose();
         }
 
         public bool ThumbnailCallback()

@@ -32,7 +32,7 @@ namespace blog.admin
             }
             catch
             {
-
+                Helper.Result(this, "保存失败");
             }
 
         }

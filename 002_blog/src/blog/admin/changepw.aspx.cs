@@ -22,7 +22,7 @@ namespace blog.admin
             string pwd = txt_pwd.Text;
 
             SqlParameter[] spms = { new SqlParameter("@username",name) ,new SqlParameter("@password",Helper.Encrypt(pwd))};
-            string sql = " update users set username=@username, displayname=username,  password=@password ";
+            string sql = " update users set username=@username, displayname=@username,  password=@password ";
             DBHelper.Instance.ExeNonquery(sql, spms);
             Helper.Result(this, "修改成功");
         }
