@@ -73,11 +73,11 @@ internal static class BlogAdmin
                     Ui.Link(url, url, inline: true)
                 };
                 if (multi) cells.Add(Ui.Badge(Lang(p.Locale), UiTone.Brand));
-                // The date is shown in server local time with a fixed dd.MM.yyyy pattern, whatever
-                // the request culture. An unpublished post is a draft whatever its date. A
-                // published post dated after now is scheduled, and anything else is published.
+                // The date is shown as the stored day, as in the editor, with a fixed dd.MM.yyyy
+                // pattern, whatever the request culture. An unpublished post is a draft whatever its
+                // date. A published post dated after now is scheduled, and anything else is published.
                 cells.AddRange([
-                    p.PublishedAt.ToLocalTime().ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture),
+                    p.PublishedAt.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture),
                     Ui.Chips(BlogText.SplitTags(p.Tags)),
                     !p.IsPublished
                         ? Ui.Badge(ctx.T("posts.draft"), UiTone.Brand)

@@ -351,12 +351,13 @@ internal static class BlogOps
 
         // Besteht der Beitrag unter seiner ID noch, wird er dort überschrieben
         BlogPost? existing = id > 0 ? await BlogStore.GetAsync(posts, id, ct) : null;
-        // The slug owner is looked up only when no post was found under the id.
-        BlogPost? owner = existing == null && slug.Length > 0 ? await BlogStore.BySlugAsync(posts, slug, locale, ct) : null;
+        // The slug owner is looked up even when a post was found under the id; only another post
+        // that owns the slug is checked.
+        BlogPost? owner = slug.Length > 0 ? await BlogStore.BySlugAsync(posts, slug, locale, ct) : null;
         // Gehört die Adresse schon einem Beitrag, ist es nur dann derselbe, wenn der
         // Anlage-Zeitstempel übereinstimmt – sonst gehört die Adresse einem
         // Fremdbeitrag und die Aufzeichnung wird nicht darübergebügelt.
-        if (owner != null)
+        if (owner != null && owner.Id != existing?.Id)
         {
             DateTime? recorded = ParseStamp(Str(o, "createdAt"));
             // The owner counts as the same post only if its CreatedAt is within one second of the

@@ -85,7 +85,7 @@ internal static class BlogPublic
             new("og:type", "article"),
             new("og:title", post.Title),
             new("og:url", origin + BlogUrls.Post(ctx, post)),
-            new("article:published_time", DateTime.SpecifyKind(post.PublishedAt, DateTimeKind.Utc).ToString("yyyy-MM-ddTHH:mm:ssZ")),
+            new("article:published_time", DateTime.SpecifyKind(post.PublishedAt, DateTimeKind.Utc).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)),
         };
         // og:description is added only when the excerpt has visible text.
         if (!string.IsNullOrWhiteSpace(post.Excerpt))
