@@ -14,7 +14,7 @@ namespace Helpdesk.Install
            
         }
 
-        protected void Button1_Click(object sender, EventArgs ee)
+        protected void Button1_Click(object sender, EventArgs e)
         {
             var apppath = Request.ApplicationPath;
             if (!apppath.EndsWith("/"))
@@ -31,8 +31,7 @@ namespace Helpdesk.Install
                 Helper.Result(this, "参数无法为空");
                 return;
             }
-            var exis = File.Exists(Server.MapPath("lock.txt"));
-            if (exis) { Helper.Result(this, "请先删除install下的lock.txt文件"); return; }
+            if (File.Exists(Server.MapPath("lock.txt"))) { Helper.Result(this, "请先删除install下的lock.txt文件"); return; }
 
 
             try
@@ -46,8 +45,7 @@ namespace Helpdesk.Install
             }
 
 
-            bool ok=CheckDb(conn2);
-            if (!ok)
+            if (!CheckDb(conn2))
             {
                 Helper.Result(this, "系统无法连接数据库");
                 return;
@@ -117,13 +115,13 @@ namespace Helpdesk.Install
             Response.Redirect("../");
         }
 
-        public static bool WriteWebConfig(string FileName, string conn, string appname)
+        public static bool WriteWebConfig(string fileName, string conn, string appname)
         {
             try
             {
                 bool flag = false;
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.Load(FileName);
+                xmlDoc.Load(fileName);
                 foreach (XmlNode xn in xmlDoc["configuration"]["connectionStrings"].ChildNodes)
                 {
                     if (xn.Name == "add")
@@ -149,7 +147,7 @@ namespace Helpdesk.Install
                     }
                 }
 
-                xmlDoc.Save(FileName);
+                xmlDoc.Save(fileName);
                 return flag;
 
             }
@@ -165,9 +163,9 @@ namespace Helpdesk.Install
         {
             try
             {
-                System.Data.SqlClient.SqlConnection sqlConnection1 = new System.Data.SqlClient.SqlConnection(conn);
-                sqlConnection1.Open();
-                sqlConnection1.Close();
+                System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(conn);
+                connection.Open();
+                connection.Close();
                 return true;
             }
             catch (Exception) { }
@@ -175,12 +173,12 @@ namespace Helpdesk.Install
         }
         public static void DeleteDatabase(string conn, string dbname)
         {
-            string connectionString = String.Format("EXEC msdb.dbo.sp_delete_database_backuphistory @database_name = '{0}'; ALTER DATABASE [{1}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE; DROP DATABASE [{1}]", (dbname ?? "").Replace("'", "''"), (dbname ?? "").Replace("]", "]]"));
+            string sql = String.Format("EXEC msdb.dbo.sp_delete_database_backuphistory @database_name = '{0}'; ALTER DATABASE [{1}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE; DROP DATABASE [{1}]", (dbname ?? "").Replace("'", "''"), (dbname ?? "").Replace("]", "]]"));
 
             try
             {
                 System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(conn);
-                System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(connectionString);
+                System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sql);
                 command.Connection = connection;
                 connection.Open();
                 command.ExecuteNonQuery();
@@ -192,11 +190,11 @@ namespace Helpdesk.Install
 
         public static bool CreateDatabase(string conn, string dbname)
         {
-            string connectionString = String.Format("CREATE DATABASE [{0}] ", (dbname ?? "").Replace("]", "]]"));
+            string sql = String.Format("CREATE DATABASE [{0}] ", (dbname ?? "").Replace("]", "]]"));
             try
             {
                 System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(conn);
-                System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(connectionString);
+                System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sql);
                 command.Connection = connection;
                 connection.Open();
                 command.ExecuteNonQuery();
