@@ -52,7 +52,7 @@ namespace blog
                 currentPage = int.Parse(Request["currentpage"]);
             }
             //页面大小
-            int pageSize = int.Parse(WebConfigurationManager.AppSettings["pagesize"].ToString());
+            int pageSize = int.Parse(WebConfigurationManager.AppSettings["pagesize"]);
 
 
             string sql="";

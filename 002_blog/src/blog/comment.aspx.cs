@@ -17,7 +17,7 @@ namespace blog
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            //评论的id
+            //日志的id
             int blogid = 0;
             string sql = "";
             //如果是get方法
@@ -34,9 +34,8 @@ namespace blog
 
                 blogid = int.Parse(Request["id"]);
                 
-                //id 为日志的评论id         
-                sql = "";
-               sql += @"
+                //aid 为日志的id
+                sql = @"
                 declare @startRowIndex int 
                 declare @pageIndex int 
                 declare @pageSize int 
@@ -59,15 +58,12 @@ namespace blog
                 DataSet ds = DBHelper.Instance.ExeDataSet(sql);
 
                 Response.ContentType = "text/plain";
-                DataTable dt = ds.Tables[0];
                 // Each row of the page becomes one JSON object keyed by column name, and an empty
                 // page gives an empty array.
-                string rs = Newtonsoft.Json.JsonConvert.SerializeObject(ds.Tables[0]);
-
-                Response.Write(rs);
+                Response.Write(Newtonsoft.Json.JsonConvert.SerializeObject(ds.Tables[0]));
             }
 
-            //提交发博日志
+            //提交评论
             if (Request.HttpMethod.ToUpper() == "POST")
             {
 
@@ -80,7 +76,7 @@ namespace blog
 
                 // The configured value is stored as ispass. Unless it is 1, the new comment stays
                 // out of the GET listing.
-                string ispass = System.Web.Configuration.WebConfigurationManager.AppSettings["comment_pass"].ToString();
+                string ispass = System.Web.Configuration.WebConfigurationManager.AppSettings["comment_pass"];
 
 
                 sql = "insert into comments (aid, nickname,contents,ispass) values (@aid,@nickname,@comment,@ispass)";

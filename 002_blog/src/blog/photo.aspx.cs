@@ -17,8 +17,6 @@ namespace blog
         protected Repeater rpt_lists;
         protected Label lbl_pg;
 
-        //分类id
-        private int catid = 0;
         protected void Page_Load(object sender, EventArgs e)
         {
             Bind();
@@ -33,13 +31,10 @@ namespace blog
                 currentPage = int.Parse(Request["currentpage"]);
             }
             //页面大小
-            int pageSize = int.Parse(WebConfigurationManager.AppSettings["pagesize"].ToString());
+            int pageSize = int.Parse(WebConfigurationManager.AppSettings["pagesize"]);
 
 
-            string sql = "";
-        
-           
-                sql = @"
+            string sql = @"
  select count(*) from photo ; 
 
 with Temp as (

@@ -75,9 +75,9 @@ namespace Dotnet.Admin
             int width = 200;
             int imageQuality = 100;
             System.Drawing.Image image = System.Drawing.Image.FromFile(oldImagePath);//服务器上图片的路径
-            System.Drawing.Image ii = image.GetThumbnailImage(width, height, new System.Drawing.Image.GetThumbnailImageAbort(ThumbnailCallback), new IntPtr());
+            System.Drawing.Image thumbnail = image.GetThumbnailImage(width, height, new System.Drawing.Image.GetThumbnailImageAbort(ThumbnailCallback), new IntPtr());
 
-            Bitmap myBitmap = new Bitmap(ii);
+            Bitmap myBitmap = new Bitmap(thumbnail);
                 ImageCodecInfo myImageCodecInfo = null;
                 ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();//获取关于当前可用的编码解码器的信息，结果存储在对象数组中
                 foreach (ImageCodecInfo ici in encoders)
@@ -87,10 +87,10 @@ namespace Dotnet.Admin
                 }
                 EncoderParameters myEncoderParameters = new EncoderParameters();//指明要转换的图片编码解码器的质量
 
-                myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (Int64)imageQuality);
+                myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, imageQuality);
                 myBitmap.Save(newImagePath, myImageCodecInfo, myEncoderParameters);//将更改后的图片文件保存到新的路径中
                 myBitmap.Dispose();//释放对象资源
-                ii.Dispose();
+                thumbnail.Dispose();
                 image.Dispose();
         }
 

@@ -13,7 +13,6 @@ namespace ServiceDesk.Api
         {
             try
             {
-                string path = AppHelper.GetAppPath();
                 System.Web.HttpPostedFile f = Request.Files[0];
                 string savpath = AppHelper.SaveFile(f);
                 string thumpath = AppHelper.GetFileSavePath() + "/" + Guid.NewGuid() + ".jpg";

@@ -20,7 +20,6 @@ namespace blog.admin
                 txt_keyword.Text = row["keyword"].ToString();
                 txt_intro.Text = row["description"].ToString();
                 txt_avtor.Text = row["avtor"].ToString();
-                txt_keyword.Text = row["keyword"].ToString();
                 txt_beian.Text = row["beian"].ToString();
                 txt_ad2.Text = row["ad2"].ToString();
                 txt_cnzz.Text = row["cnzz"].ToString();
