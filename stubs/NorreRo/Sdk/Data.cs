@@ -6,8 +6,8 @@ namespace NorreRo.Plugin;
 
 public enum ColumnType { Text, Bool, Timestamp }
 
-/// <summary>Comparison operators. LessOrEqual is another name for Lte: one operator.</summary>
-public enum DataOp { Lte, LessOrEqual = Lte }
+/// <summary>Comparison operators.</summary>
+public enum DataOp { Lte }
 
 /// <summary>One table of the plugin, keyed by a numeric id.</summary>
 public interface IDataTable

@@ -191,7 +191,7 @@ public static class BlogStore
     public static DataQuery Live(string locale) => DataQuery.Everything
         .Eq("IsPublished", true)
         .Eq("Locale", locale)
-        .Where("PublishedAt", DataOp.LessOrEqual, DateTime.UtcNow);
+        .Where("PublishedAt", DataOp.Lte, DateTime.UtcNow);
 
     // The columns of the blog's `posts` table. `Locale` lets one site hold
     // the same article in more than one language.
