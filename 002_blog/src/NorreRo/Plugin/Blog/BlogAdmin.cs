@@ -558,8 +558,8 @@ internal static class BlogAdmin
             ["excerpt"] = parsed.Excerpt, ["html"] = parsed.Html,
             ["date"] = parsed.PublishedAt?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             ["sourceUrl"] = parsed.SourceUrl, ["sourceName"] = parsed.SourceName,
-            ["images"] = new JsonArray([.. parsed.Images.Select(i => (JsonNode?)JsonValue.Create(i))]),
-            ["notes"] = new JsonArray([.. parsed.Notes.Select(i => (JsonNode?)JsonValue.Create(i))]),
+            ["images"] = new JsonArray([.. parsed.Images.Select(i => JsonValue.Create(i))]),
+            ["notes"] = new JsonArray([.. parsed.Notes.Select(i => JsonValue.Create(i))]),
             ["via"] = parsed.Via
         }, 200);
     }

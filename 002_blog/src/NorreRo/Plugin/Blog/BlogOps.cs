@@ -165,7 +165,7 @@ internal static class BlogOps
         // The message counts every match, but data holds at most limit entries. For example, 45
         // matches with a limit of 30 gives "45 Beiträge" and 30 items.
         return Answer("applied", $"{found.Count} Beiträge",
-            data: new JsonArray([.. found.Take(limit).Select(p => (JsonNode?)Short(ctx, p))]));
+            data: new JsonArray([.. found.Take(limit).Select(p => Short(ctx, p))]));
     }
 
     public static async Task<JsonNode?> ReadAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
@@ -177,7 +177,7 @@ internal static class BlogOps
         // Lists the other posts sharing this post's TranslationGroup, leaving the post itself out.
         data["translations"] = new JsonArray([.. (await BlogStore.TranslationsAsync(posts, p.TranslationGroup, ct))
             .Where(t => t.Id != p.Id)
-            .Select(t => (JsonNode?)new JsonObject
+            .Select(t => new JsonObject
             {
                 ["id"] = t.Id,
                 ["locale"] = t.Locale,
@@ -206,8 +206,8 @@ internal static class BlogOps
         IDataTable posts = ctx.Data.Table("posts");
         // An explicit locale that is not published is an error here, whereas LocaleOf would
         // silently use the default. Only an empty locale falls back.
-        string? wanted = (Str(o, "locale") ?? "").Trim().ToLowerInvariant();
-        if (wanted is { Length: > 0 } && !BlogUrls.Publishes(ctx, wanted))
+        string wanted = (Str(o, "locale") ?? "").Trim().ToLowerInvariant();
+        if (wanted.Length > 0 && !BlogUrls.Publishes(ctx, wanted))
             return Answer("failed", ctx.T("blog.localeOff", wanted));
         string locale = LocaleOf(ctx, o);
         // Slugs are unique per locale. The fourth argument is the id that Update fills with the

@@ -26,11 +26,11 @@ public sealed class BlogPlugin : IPlugin
     /// </summary>
     public void Configure(IPluginBuilder b)
     {
-        // 1. Strings, one table per shipped locale.
+        // Strings, one table per shipped locale.
         foreach (string culture in new[] { "de", "en" })
             b.StringsJson(culture, ReadStrings(culture));
 
-        // 2. Storage.
+        // Storage.
         b.Data.Table("posts", t =>
         {
             t.Adopt("Posts", "Id");
@@ -47,11 +47,11 @@ public sealed class BlogPlugin : IPlugin
             t.UniqueIndex("Slug", "Locale");
         });
 
-        // 3. The public faces: overview at /blog, a post at /blog/{slug}.
+        // The public faces: overview at /blog, a post at /blog/{slug}.
         b.Route("/blog", BlogPublic.OverviewAsync, new PublicRouteOptions { Methods = PluginMethod.Get });
         b.Route("/blog/{slug}", BlogPublic.PostPageAsync, new PublicRouteOptions { Methods = PluginMethod.Get });
 
-        // 4. Link endpoints — the targets the admin's link pickers autocomplete against.
+        // Link endpoints — the targets the admin's link pickers autocomplete against.
         b.LinkTargets("blog.lt.pages", (ctx, _) => Task.FromResult<IEnumerable<LinkTarget>>(
             BlogUrls.Languages(ctx).Select(l => new LinkTarget(ctx.T("blog.overview") + Suffix(ctx, l), BlogUrls.Overview(ctx, l))).ToList()));
         b.LinkTargets("blog.lt.posts", async (ctx, ct) =>
@@ -71,7 +71,7 @@ public sealed class BlogPlugin : IPlugin
             return all.Take(300).ToList();
         });
 
-        // 5. The page-builder block: a grid of this plugin's posts.
+        // The page-builder block: a grid of this plugin's posts.
         b.Block(new BlockSpec("posts", "block.posts.name", "block.posts.desc")
         {
             Category = "design",
@@ -100,7 +100,7 @@ public sealed class BlogPlugin : IPlugin
             },
         }, BlogPublic.PostsBlockAsync);
 
-        // 6. Admin.
+        // Admin.
         b.Admin.Section("nav.posts", "ti-news")
             .Page("posts", "posts.title", BlogAdmin.ListAsync)
             .Page("posts/{id}", edit: BlogAdmin.EditAsync)
@@ -121,7 +121,7 @@ public sealed class BlogPlugin : IPlugin
                 ctx.T(drafts == 1 ? "dashboard.drafts.one" : "dashboard.drafts", drafts), UiTone.Ok, "/admin/p/blog");
         });
 
-        // 7. Recently edited posts, most recent first.
+        // Recently edited posts, most recent first.
         b.Admin.RecentlyEdited(async (ctx, ct) =>
         {
             // Takes the 30 most recently updated rows whether published or not, and each item
@@ -132,7 +132,7 @@ public sealed class BlogPlugin : IPlugin
                 new RecentItem("ti-news", p.Title, p.IsPublished, p.UpdatedAt, $"/admin/p/blog/posts/{p.Id}"));
         });
 
-        // 8. One sitemap entry per live post per language.
+        // One sitemap entry per live post per language.
         b.Sitemap(async (ctx, ct) =>
         {
             IDataTable posts = ctx.Data.Table("posts");
@@ -142,19 +142,19 @@ public sealed class BlogPlugin : IPlugin
                 // No paging here, so every live post of the language becomes an entry.
                 IReadOnlyList<DataRow> rows = await posts.QueryAsync(BlogStore.Live(l), ct);
                 // A non-default locale holding no posts gets no overview entry either.
-                var pg = rows.Select(BlogStore.From).ToList();
+                var live = rows.Select(BlogStore.From).ToList();
                 // The default locale always gets its overview entry even when empty: with default
                 // "en" and an empty "fr", only the en overview and en posts are listed.
-                if (pg.Count == 0 && l != BlogUrls.Default(ctx))
+                if (live.Count == 0 && l != BlogUrls.Default(ctx))
                     continue;
                 entries.Add(new SitemapEntry(BlogUrls.Overview(ctx, l)));
                 // Post entries carry UpdatedAt, while overview entries carry no date.
-                entries.AddRange(pg.Select(p => new SitemapEntry(BlogUrls.Post(ctx, p), p.UpdatedAt)));
+                entries.AddRange(live.Select(p => new SitemapEntry(BlogUrls.Post(ctx, p), p.UpdatedAt)));
             }
             return entries;
         });
 
-        // 9. Operations — data access with no URL of its own.
+        // Operations — data access with no URL of its own.
         b.Operation(BlogOps.List, BlogOps.ListAsync);
         // Every operation name is paired with its handler from BlogOps, one registration each.
         b.Operation(BlogOps.Read, BlogOps.ReadAsync);
@@ -163,13 +163,13 @@ public sealed class BlogPlugin : IPlugin
         b.Operation(BlogOps.Delete, BlogOps.DeleteAsync);
         b.Operation(BlogOps.Restore, BlogOps.RestoreAsync);
 
-        // 10. Search.
+        // Search.
         b.On("site.search", BlogSearch.SearchAsync);
 
-        // 11. Content items.
+        // Content items.
         b.On("content.item", BlogPublic.ContentItemAsync);
 
-        // 12. On load, move German posts to the default language.
+        // On load, move German posts to the default language.
         b.Lifecycle.OnLoad(RelabelGermanAsync);
     }
 

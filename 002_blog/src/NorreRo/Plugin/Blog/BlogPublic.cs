@@ -236,7 +236,7 @@ internal static class BlogPublic
 
         // The post-page styles are appended after the content and the discussion. The excerpt
         // doubles as the page description.
-        var result = PluginResult.Page(rendered + under?.ToString() + PostPageStyle, post.Title, post.Excerpt, meta);
+        var result = PluginResult.Page(rendered + under + PostPageStyle, post.Title, post.Excerpt, meta);
 
         // hreflang alternates: every language this post exists in.
         var alternates = new List<KeyValuePair<string, string>> { new(post.Locale, BlogUrls.Post(ctx, post)) };
@@ -464,7 +464,7 @@ internal static class BlogPublic
         int perPage = int.TryParse(block.Get("perPage"), out var pp) && pp > 0 ? pp : 0;
 
         // Without an explicit base path the request path is used, or "/" when the path is empty.
-        var basePath_ = basePath ?? (string.IsNullOrEmpty(ctx.Request.Path) ? "/" : ctx.Request.Path);
+        var linkBase = basePath ?? (string.IsNullOrEmpty(ctx.Request.Path) ? "/" : ctx.Request.Path);
         // A trimmed-empty ptag means no active filter.
         string? activeTag = ctx.Request.Q("ptag").Trim();
         // A missing, non-numeric or below-2 pseite means page 1. Values that are too large are
@@ -495,11 +495,11 @@ internal static class BlogPublic
             sb.Append("<div class=\"posts-filter\">");
             // The "All" chip is active when no tag is set. It links to the bare base path, which
             // drops both the tag and the page.
-            sb.Append("<a class=\"pfilter ").Append(string.IsNullOrEmpty(activeTag) ? "active" : "").Append("\" href=\"").Append(El(TagUrl("", basePath_, activeTag))).Append("\">").Append(El(ctx.T("posts.filterAll"))).Append("</a>");
+            sb.Append("<a class=\"pfilter ").Append(string.IsNullOrEmpty(activeTag) ? "active" : "").Append("\" href=\"").Append(El(TagUrl("", linkBase, activeTag))).Append("\">").Append(El(ctx.T("posts.filterAll"))).Append("</a>");
             // Each tag chip links with only ptag set, so choosing a tag returns to page 1. The
             // active match ignores case.
             foreach (var t in list.FilterTags)
-                sb.Append("<a class=\"pfilter ").Append(string.Equals(activeTag, t, StringComparison.OrdinalIgnoreCase) ? "active" : "").Append("\" href=\"").Append(El(TagUrl(t, basePath_, activeTag))).Append("\">").Append(El(t)).Append("</a>");
+                sb.Append("<a class=\"pfilter ").Append(string.Equals(activeTag, t, StringComparison.OrdinalIgnoreCase) ? "active" : "").Append("\" href=\"").Append(El(TagUrl(t, linkBase, activeTag))).Append("\">").Append(El(t)).Append("</a>");
             sb.Append("</div>");
         }
 
@@ -526,7 +526,7 @@ internal static class BlogPublic
                     // In the full-content list, tags are filter links. In cards (below) they are
                     // spans, because each card is already wrapped in one link and HTML does not
                     // allow a link inside a link.
-                    foreach (var t in BlogText.SplitTags(bp.Tags)) sb.Append("<a class=\"post-tag\" href=\"").Append(El(TagUrl(t, basePath_, activeTag))).Append("\">").Append(El(t)).Append("</a>");
+                    foreach (var t in BlogText.SplitTags(bp.Tags)) sb.Append("<a class=\"post-tag\" href=\"").Append(El(TagUrl(t, linkBase, activeTag))).Append("\">").Append(El(t)).Append("</a>");
                     sb.Append("</div>");
                 }
                 // The full stored body is inserted unencoded, just as on the single post page.
@@ -598,7 +598,7 @@ internal static class BlogPublic
             var q = new List<string>();
             if (!string.IsNullOrEmpty(activeTag)) q.Add("ptag=" + Uri.EscapeDataString(activeTag));
             if (pg > 1) q.Add("pseite=" + pg);
-            return q.Count > 0 ? basePath_ + "?" + string.Join("&", q) : basePath_;
+            return q.Count > 0 ? linkBase + "?" + string.Join("&", q) : linkBase;
         }
     }
 
@@ -606,12 +606,6 @@ internal static class BlogPublic
     internal static async Task<ListResult> ListAsync(
         IDataTable posts, ListRequest request, CancellationToken ct = default)
     {
-        var reqLimit = request.Limit;
-        var reqTag = request.Tag;
-        var reqPerPage = request.PerPage;
-        var reqActiveTag = request.ActiveTag;
-        var reqPageNumber = request.PageNumber;
-
         var now = DateTime.UtcNow;
         // Only published posts in the requested locale are fetched.
         var q = DataQuery.Everything.Eq("IsPublished", true).Eq("Locale", request.Locale);
@@ -626,27 +620,27 @@ internal static class BlogPublic
 
         // The block's own tag scopes everything — the toolbar only filters within it.
         var scoped = all;
-        if (!string.IsNullOrWhiteSpace(reqTag))
-            scoped = scoped.Where(p => BlogText.SplitTags(p.Tags).Contains(reqTag, StringComparer.OrdinalIgnoreCase)).ToList();
+        if (!string.IsNullOrWhiteSpace(request.Tag))
+            scoped = scoped.Where(p => BlogText.SplitTags(p.Tags).Contains(request.Tag, StringComparer.OrdinalIgnoreCase)).ToList();
         // The limit applies after the tag scope, so a tagged block shows the latest N posts of
         // that tag.
-        if (reqLimit > 0) scoped = scoped.Take(reqLimit).ToList(); // latest N of those
+        if (request.Limit > 0) scoped = scoped.Take(request.Limit).ToList(); // latest N of those
 
         // Filter tags come from the limited scope before the active tag is applied, so the chips
         // stay the same while a filter is active. The block's own tag is left out. Duplicates are
         // merged ignoring case, keeping the first spelling, and the result is sorted
         // case-insensitively.
         var tags = scoped.SelectMany(p => BlogText.SplitTags(p.Tags))
-            .Where(t => !string.Equals(t, reqTag, StringComparison.OrdinalIgnoreCase))
+            .Where(t => !string.Equals(t, request.Tag, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(t => t, StringComparer.OrdinalIgnoreCase).ToList();
 
         // Active tag narrows within the scope, then page.
-        var filtered = string.IsNullOrEmpty(reqActiveTag)
+        var filtered = string.IsNullOrEmpty(request.ActiveTag)
             ? scoped
-            : scoped.Where(p => BlogText.SplitTags(p.Tags).Contains(reqActiveTag, StringComparer.OrdinalIgnoreCase)).ToList();
+            : scoped.Where(p => BlogText.SplitTags(p.Tags).Contains(request.ActiveTag, StringComparer.OrdinalIgnoreCase)).ToList();
 
-        int per = reqPerPage;
-        int pageNumber = reqPageNumber;
+        int per = request.PerPage;
+        int pageNumber = request.PageNumber;
         // With 23 posts and ten per page, ceil(2.3) gives 3. With no posts the count would be 0
         // and is raised to 1, and PerPage 0 always gives one page holding everything.
         int total = per > 0 ? (int)Math.Ceiling(filtered.Count / (double)per) : 1;
